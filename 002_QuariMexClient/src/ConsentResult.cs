@@ -1,0 +1,9 @@
+namespace QuariMex.Client;
+
+/// <summary>
+/// Evidence and Reconciled default to null and false.
+/// </summary>
+public sealed record ConsentResult(
+    ConsentOutcome Outcome,
+    ConsentEvidence? Evidence = null,
+    bool Reconciled = false);
