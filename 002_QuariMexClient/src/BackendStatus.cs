@@ -15,6 +15,12 @@ public sealed record BackendStatus(
     DateTimeOffset? FetchedAt,
     DateTimeOffset? CutoffAt)
 {
+    /// <summary>
+    /// Nothing known: every field null and freshness "unavailable".
+    /// </summary>
+    public static BackendStatus Unavailable() =>
+        new(null, null, null, null, null, null, "unavailable", null, null, null);
+
     public static BackendStatus? Parse(JsonElement state)
     {
         // Returns null when appStatus is missing or not an object; each other field degrades on

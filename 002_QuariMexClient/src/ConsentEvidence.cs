@@ -38,7 +38,7 @@ public sealed record ConsentEvidence(
             if (!hasRevision || !hasTime) throw new InvalidDataException();
             // Both null means consent was reset when still granted, otherwise declined.
             if (revision.ValueKind == JsonValueKind.Null && time.ValueKind == JsonValueKind.Null)
-                return new(consentGranted ? ConsentEvidenceKind.Reset : ConsentEvidenceKind.Declined);
+                return new(consentGranted ? ConsentEvidenceKind.Unknown : ConsentEvidenceKind.None);
             // Acceptance needs consent granted and a UTC time at whole seconds ending in 'Z';
             // offsets and fractions are refused.
             if (!consentGranted || revision.ValueKind != JsonValueKind.String

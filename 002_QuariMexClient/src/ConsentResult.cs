@@ -6,4 +6,7 @@ namespace QuariMex.Client;
 public sealed record ConsentResult(
     ConsentOutcome Outcome,
     ConsentEvidence? Evidence = null,
-    bool Reconciled = false);
+    bool Reconciled = false,
+    string? VerifiedReconProtocolError = null,
+    string? ResultStatus = null,
+    bool RequestConsumed = false);

@@ -19,7 +19,7 @@ public static class InstallerConsent {
         if (reconciliationBudget <= TimeSpan.Zero) reconciliationBudget = TimeSpan.FromSeconds(5);
         // One deadline is shared by all attempts, so retries never extend the total budget.
         var deadlineStamp = DateTimeOffset.UtcNow.Ticks + reconciliationBudget.Ticks;
-        var ambiguous = new ConsentResult(ConsentOutcome.Ambiguous, null);
+        var ambiguous = new ConsentResult(ConsentOutcome.Unconfirmed, null);
         for (var step = 0; step < 3; step++) {
         var remaining = TimeSpan.FromTicks(deadlineStamp - DateTimeOffset.UtcNow.Ticks);
         if (remaining <= TimeSpan.Zero) return ambiguous;
@@ -59,7 +59,7 @@ public static class InstallerConsent {
                     FormatException or KeyNotFoundException)
                 { return ambiguous; }
                 // Evidence for a different revision does not prove this agreement.
-                if (evidence.Revision != revision) return ambiguous;
+                if (evidence.TermsRevision != revision) return ambiguous;
                 var result = new ConsentResult(ConsentOutcome.Accepted, evidence);
                 // The delivery status is optional but strict. Only these two keys are accepted,
                 // each at most once, and any other key makes the result ambiguous.
@@ -116,7 +116,7 @@ public static class InstallerConsent {
             // already shows this revision accepted.
             return outcomeValue.GetString() switch {
                 "failed" or "cancelled" when current.Kind == ConsentEvidenceKind.Accepted &&
-                    current.Revision == revision => new ConsentResult(ConsentOutcome.Accepted, current,
+                    current.TermsRevision == revision => new ConsentResult(ConsentOutcome.Accepted, current,
                         RequestConsumed: consumed),
                 "failed" or "cancelled" => new ConsentResult(ConsentOutcome.NotAccepted, current,
                     RequestConsumed: consumed),
@@ -125,7 +125,7 @@ public static class InstallerConsent {
                 "unauthorized" or "caller_not_allowed" or "service_unavailable" =>
                     new ConsentResult(
                     ConsentOutcome.CallerNotAllowed, current, RequestConsumed: consumed),
-                _ => new ConsentResult(ConsentOutcome.Failed, current, RequestConsumed: consumed),
+                _ => new ConsentResult(ConsentOutcome.Rejected, current, RequestConsumed: consumed),
             };
         } catch (ConsentResponseException exception) {
             return new(exception.Outcome, exception.Evidence,

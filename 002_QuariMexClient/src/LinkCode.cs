@@ -57,6 +57,19 @@ public sealed class LinkCode {
         expiryElapsed = TimeSpan.FromMilliseconds(remainingMilliseconds);
         refresh = TimeSpan.FromSeconds(refreshSeconds);
     }
+
+    public static LinkCode Parse(JsonElement data, long requestStarted, TimeProvider? clock = null) {
+        // Missing fields and wrong value kinds throw InvalidDataException.
+        try {
+            return new LinkCode(
+                data.GetProperty("code").GetString() ?? throw new InvalidDataException("Invalid link code."),
+                data.GetProperty("expiresAt").GetDateTimeOffset(),
+                data.GetProperty("refreshSeconds").GetInt32(),
+                data.GetProperty("remainingMilliseconds").GetInt32(), requestStarted,
+                clock ?? TimeProvider.System);
+        } catch (Exception exception) when (exception is InvalidOperationException or
+            KeyNotFoundException or FormatException) { throw new InvalidDataException("Invalid link code."); }
+    }
 }
 
 /// <summary>Display-only snapshot of the service's link issuance state.</summary>
@@ -98,6 +111,12 @@ public sealed class LinkIssuance {
         received = clock.GetTimestamp();
         retryDelay = TimeSpan.FromMilliseconds(retryMilliseconds);
     }
+
+    /// <summary>
+    /// Nothing known: revision 0, nothing allowed and no retry delay.
+    /// </summary>
+    public static LinkIssuance Unavailable() =>
+        new(0, false, false, false, false, null, 0, TimeProvider.System);
 
     public static LinkIssuance? Parse(JsonElement snapshot, TimeProvider? clock = null) {
         // Returns null for a missing object, a negative revision, or a retry outside 0–900000 ms.

@@ -1,5 +1,8 @@
 namespace QuariMex.Client;
 
+/// <summary>
+/// Steps are ordered; Terms is first, so an unset step means Terms.
+/// </summary>
 public enum OnboardingStep { Terms, Introduction, Complete }
 
 /// <summary>Atomic GUI-owned step progress; agreement remains service evidence.</summary>

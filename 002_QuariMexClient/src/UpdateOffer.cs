@@ -27,6 +27,11 @@ public sealed record UpdateOffer(string Version, string DownloadUrl)
     private const string Label = "[a-zA-Z0-9](?:[a-zA-Z0-9-]{0,61}[a-zA-Z0-9])?";
     private const string Tld = "[a-zA-Z](?:[a-zA-Z0-9-]{0,61}[a-zA-Z0-9])?";
 
+    /// <summary>
+    /// No offer: an empty version and URL, which IsAllowed refuses.
+    /// </summary>
+    public static UpdateOffer Unavailable() => new("", "");
+
     public static UpdateOffer? Parse(JsonElement snapshot)
     {
         // Requires current status and an update object with exactly these two keys. Any extra key
