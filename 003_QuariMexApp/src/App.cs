@@ -27,7 +27,7 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        instance = StartupLaunch.TryAcquire(e.Args, signal => new SingleInstance(signal: signal), () =>
+        instance = StartupLaunch.TryAcquire(e.Args, signal => new SingleInstance(signalSecondary: signal), () =>
             MessageBox.Show(
                 "QuariMex is already owned by another Windows session, or its activation channel is unavailable.",
                 "QuariMex",
@@ -360,7 +360,7 @@ public sealed class MainViewModel : System.ComponentModel.INotifyPropertyChanged
         this.openBrowser = openBrowser;
         progress ??= new MemoryOnboardingProgress();
         Navigation = new AppNavigation(progress);
-        Onboarding = new ConsentOnboarding(session, progress.Read() == OnboardingStep.Ready);
+        Onboarding = new ConsentOnboarding(session, progress.Read() == OnboardingStep.Terms);
         AgreeCommand = new RelayCommand(AgreeAsync, () => !stopped && Onboarding.CanAgree, CommandFailed);
         ContinueCommand = new RelayCommand(() =>
         {

@@ -24,7 +24,7 @@ public sealed class StandInService
         ["error"] = null, ["bootstrap"] = new JsonObject { ["status"] = "ready" },
         ["linkIssuance"] = new JsonObject
         {
-            ["revision"] = 0, ["allowed"] = true, ["canUse"] = false, ["busy"] = false,
+            ["revision"] = 0L, ["allowed"] = true, ["canUse"] = false, ["busy"] = false,
             ["rejected"] = false, ["retryAt"] = null, ["retryAfterMilliseconds"] = 0,
         },
     };

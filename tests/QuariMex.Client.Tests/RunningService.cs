@@ -9,11 +9,14 @@ internal sealed class RunningService : IAsyncDisposable
     private readonly CancellationTokenSource stop = new();
     private readonly Task run;
 
-    public RunningService(string? state = null, double readyAfterSeconds = 0) =>
+    public RunningService(string? state = null, double readyAfterSeconds = 0, string? pipe = null)
+    {
+        Pipe = pipe ?? "qm-" + Guid.NewGuid().ToString("N");
         run = new StandInService(Pipe, state is null ? null : JsonNode.Parse(state)!.AsObject(),
             TimeSpan.FromSeconds(readyAfterSeconds)).RunAsync(stop.Token);
+    }
 
-    public string Pipe { get; } = "qm-" + Guid.NewGuid().ToString("N");
+    public string Pipe { get; }
 
     public Task Stopped => run;
 
