@@ -53,6 +53,7 @@ public sealed class StandInService
                     NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 try { await pipe.WaitForConnectionAsync(stop.Token); }
                 catch { await pipe.DisposeAsync(); throw; }
+                connections.RemoveAll(connection => connection.IsCompleted);
                 connections.Add(ServeAsync(pipe, stop.Token));
             }
         }

@@ -25,14 +25,19 @@ public class SessionTests
         return found.Task.WaitAsync(TimeSpan.FromSeconds(15));
     }
 
+    private static async Task<AppState> StartAsync(ServiceSession session)
+    {
+        var connected = NextAsync(session, state => state.Connected);
+        session.Start();
+        return await connected;
+    }
+
     [Fact]
     public async Task StartRaisesTheServicesState()
     {
         await using var service = new RunningService(Earning);
         await using var session = new ServiceSession(service.Pipe);
-        var next = NextAsync(session, state => state.Connected);
-        session.Start();
-        var state = await next;
+        var state = await StartAsync(session);
         Assert.Equal("Sharing active · earning", state.Status);
         Assert.Equal("Sharing connected", state.TrayStatus);
         Assert.Equal("Today: $0.27", state.TrayEarnings);
@@ -44,9 +49,7 @@ public class SessionTests
     {
         await using var service = new RunningService(Earning);
         await using var session = new ServiceSession(service.Pipe);
-        var connected = NextAsync(session, state => state.Connected);
-        session.Start();
-        await connected;
+        await StartAsync(session);
         var paused = NextAsync(session, state => state.Service?.Paused == true);
         await session.ExecuteAsync("pause", new { });
         var state = await paused;
@@ -59,9 +62,7 @@ public class SessionTests
     {
         var service = new RunningService();
         await using var session = new ServiceSession(service.Pipe);
-        var connected = NextAsync(session, state => state.Connected);
-        session.Start();
-        await connected;
+        await StartAsync(session);
         var refresh = await session.RefreshLinkCodeAsync();
         Assert.True(session.CanUseLinkCode(refresh));
         Assert.Equal(1, refresh.Revision);
@@ -84,10 +85,8 @@ public class SessionTests
         await using var session = new ServiceSession(service.Pipe);
         var onboarding = new ConsentOnboarding(session, requirePresentation: true);
         var navigation = new AppNavigation(new MemoryOnboardingProgress());
+        var first = await StartAsync(session);
         var granted = NextAsync(session, state => state.Service?.ConsentGranted == true);
-        var connected = NextAsync(session, state => state.Connected);
-        session.Start();
-        var first = await connected;
         onboarding.Update(first);
         navigation.Update(first);
         Assert.Equal(AppScreen.Terms, navigation.Screen);
@@ -111,9 +110,7 @@ public class SessionTests
     {
         await using var service = new RunningService();
         await using var session = new ServiceSession(service.Pipe);
-        var connected = NextAsync(session, state => state.Connected);
-        session.Start();
-        await connected;
+        await StartAsync(session);
         var lost = NextAsync(session, state => !state.Connected);
         Assert.True(await session.QuitAsync());
         await lost;
