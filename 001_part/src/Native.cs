@@ -27,9 +27,8 @@ internal static class Native
     public static async Task<string> ReceiveConsentRequestAsync(CancellationToken cancellation)
     {
         using var request = await ReadAsync(cancellation) ?? throw new InvalidDataException("No consent request.");
-        return request.RootElement.ValueKind == JsonValueKind.Object &&
-            request.RootElement.TryGetProperty("revision", out var revision) &&
-            revision.ValueKind == JsonValueKind.String && ConsentEvidence.IsValidRevision(revision.GetString())
+        var revision = Field(request, "revision", "Invalid consent request.");
+        return revision.ValueKind == JsonValueKind.String && ConsentEvidence.IsValidRevision(revision.GetString())
             ? revision.GetString()!
             : throw new InvalidDataException("Invalid consent request.");
     }
@@ -41,16 +40,13 @@ internal static class Native
     {
         using var answer = await ReadAsync(cancellation);
         if (answer is null) return null;
-        return answer.RootElement.ValueKind == JsonValueKind.Object &&
-            answer.RootElement.TryGetProperty("authorized", out var authorized)
-            ? authorized.ValueKind switch
-            {
-                JsonValueKind.True => true,
-                JsonValueKind.False => false,
-                JsonValueKind.Null => null,
-                _ => throw new InvalidDataException("Invalid authorization."),
-            }
-            : throw new InvalidDataException("Invalid authorization.");
+        return Field(answer, "authorized", "Invalid authorization.").ValueKind switch
+        {
+            JsonValueKind.True => true,
+            JsonValueKind.False => false,
+            JsonValueKind.Null => null,
+            _ => throw new InvalidDataException("Invalid authorization."),
+        };
     }
 
     /// <summary>
@@ -61,19 +57,26 @@ internal static class Native
         await Console.Out.WriteLineAsync(JsonSerializer.Serialize(new { status }));
         await Console.Out.FlushAsync(cancellation);
         if (status != "opened") return ConsentResult.Declined;
-        using var answer = await ReadAsync(cancellation);
-        return answer?.RootElement is { ValueKind: JsonValueKind.Object } reply &&
-            reply.TryGetProperty("result", out var result) && result.ValueKind == JsonValueKind.String
-            ? result.GetString() switch
-            {
-                "authorized" => ConsentResult.Authorized,
-                "declined" => ConsentResult.Declined,
-                _ => throw new InvalidDataException("Invalid consent result."),
-            }
-            : throw new InvalidDataException("Invalid consent result.");
+        using var answer = await ReadAsync(cancellation) ?? throw new InvalidDataException("Invalid consent result.");
+        var result = Field(answer, "result", "Invalid consent result.");
+        return (result.ValueKind == JsonValueKind.String ? result.GetString() : null) switch
+        {
+            "authorized" => ConsentResult.Authorized,
+            "declined" => ConsentResult.Declined,
+            _ => throw new InvalidDataException("Invalid consent result."),
+        };
     }
 
     public static void WriteAudit(string name, string value) => Console.Error.WriteLine($"{name}: {value}");
+
+    /// <summary>
+    /// The named property of a line that must be a JSON object; anything else throws
+    /// InvalidDataException with the given message.
+    /// </summary>
+    private static JsonElement Field(JsonDocument line, string name, string error) =>
+        line.RootElement.ValueKind == JsonValueKind.Object && line.RootElement.TryGetProperty(name, out var value)
+            ? value
+            : throw new InvalidDataException(error);
 
     /// <summary>
     /// One line of input as JSON, or null at the end of input. The wait ends with the token, so
