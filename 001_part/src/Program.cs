@@ -10,9 +10,9 @@ internal class Program
         // Cancelling instead of terminating lets the handlers below write the audit entry and send
         // the final reply.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; cancellation.Cancel(); };
-        var request = await Native.ReceiveConsentRequestAsync(cancellation.Token);
         try
         {
+            var request = await Native.ReceiveConsentRequestAsync(cancellation.Token);
             var authorized = await Native.AuthorizeAsync(cancellation.Token);
             if (authorized != true)
             {
@@ -38,6 +38,7 @@ internal class Program
             if (failure != null)
             {
                 Native.WriteAudit("consent_bridge.failure", "shell_open_failed");
+                await Native.ConfirmOpenDesktopAsync(CancellationToken.None, "failed");
                 return 24;
             }
             var result = await Native.ConfirmOpenDesktopAsync(cancellation.Token);
