@@ -29,7 +29,7 @@ public sealed class AppNavigation
         && HasConsent(state);
 
     private static bool HasConsent(AppState value) =>
-        value.Service is { ConsentGranted: true, Consent.Kind: ConsentEvidenceKind.Accepted };
+        value.Service is { ConsentGranted: true } service && service.Consent.Confirms(LegalDocuments.Revision);
 
     public void Update(AppState value)
     {

@@ -33,7 +33,7 @@ public sealed class ConsentOnboarding(IConsentClient client, bool requirePresent
         if (value.Connected && value.Service is { Initializing: false, HasError: false,
                                                   ShuttingDown: false } service) {
             Accepted = service.ConsentGranted &&
-                service.Consent.Kind == ConsentEvidenceKind.Accepted;
+                service.Consent.Confirms(LegalDocuments.Revision);
         }
         Notify();
     }

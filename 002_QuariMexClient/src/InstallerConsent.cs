@@ -41,9 +41,10 @@ public static class InstallerConsent {
             // as "not recorded".
             sent = true;
             // The attempt deadline bounds the reply only when no explicit reply timeout is given.
-            var cancel = replyTimeout is null && attemptClock is not null
+            using var replyCancellation = replyTimeout is null && attemptClock is not null
                 ? CancellationTokenSource.CreateLinkedTokenSource(
-                    cancellation, attemptClock.Token).Token : cancellation;
+                    cancellation, attemptClock.Token) : null;
+            var cancel = replyCancellation?.Token ?? cancellation;
             var response = await connection.RequestAsync(
                 "record_consent", new { revision }, cancel, replyTimeout)
                 .ConfigureAwait(false);
@@ -55,8 +56,8 @@ public static class InstallerConsent {
             if (recorded) {
                 ConsentEvidence evidence;
                 try { evidence = ConsentEvidence.Parse(response); }
-                catch (Exception exception) when (exception is InvalidOperationException or
-                    FormatException or KeyNotFoundException)
+                catch (Exception exception) when (exception is InvalidDataException or
+                    InvalidOperationException or FormatException or KeyNotFoundException)
                 { return ambiguous; }
                 // Evidence for a different revision does not prove this agreement.
                 if (evidence.TermsRevision != revision) return ambiguous;
@@ -122,16 +123,19 @@ public static class InstallerConsent {
                     RequestConsumed: consumed),
                 "unavailable" => new ConsentResult(ConsentOutcome.ConsentUnavailable, current,
                     RequestConsumed: consumed),
-                "unauthorized" or "caller_not_allowed" or "service_unavailable" =>
+                "unauthorized" or "caller_not_allowed" =>
                     new ConsentResult(
                     ConsentOutcome.CallerNotAllowed, current, RequestConsumed: consumed),
+                "service_unavailable" => new ConsentResult(ConsentOutcome.ServiceUnavailable, current,
+                    RequestConsumed: consumed),
                 _ => new ConsentResult(ConsentOutcome.Rejected, current, RequestConsumed: consumed),
             };
         } catch (ConsentResponseException exception) {
             return new(exception.Outcome, exception.Evidence,
                 exception.ResultRespondedWhenServiceUnavailable);
         } catch (Exception exception) when (
-            exception is TimeoutException or OperationCanceledException or IOException ||
+            exception is TimeoutException or OperationCanceledException or IOException or
+                InvalidDataException ||
             (connection is not null && exception is UnauthorizedAccessException))
         {
             // Nothing was sent yet, so the service is reported as not ready rather than ambiguous.

@@ -52,4 +52,16 @@ public class PipeTests
         Assert.True(consent.Evidence!.Confirms(LegalDocuments.Revision));
         Assert.True(consent.Reconciled);
     }
+
+    [Fact]
+    public async Task ConsentRepliesWithIncompleteEvidenceAreUnconfirmed()
+    {
+        foreach (var data in new[] { """{"accepted":true,"consentGranted":true,"termsRevision":"2026-10-07"}""",
+                     """{"accepted":false,"outcome":"failed","consentGranted":true,"acceptedAt":"2026-12-01T10:00:00Z"}""" })
+        {
+            var result = await AnswerAsync(pipe => InstallerConsent.RecordAsync(LegalDocuments.Revision, pipeName: pipe),
+                $$"""{"id":1,"ok":true,"data":{{data}}}""");
+            Assert.Equal(ConsentOutcome.Unconfirmed, result.Outcome);
+        }
+    }
 }

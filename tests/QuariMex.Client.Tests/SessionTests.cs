@@ -106,6 +106,23 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task OnboardingAsksAgainForNewerTerms()
+    {
+        await using var service = new RunningService("""{"consentGranted":true,"termsRevision":"2025-01-01","acceptedAt":"2025-01-01T10:00:00Z"}""");
+        await using var session = new ServiceSession(service.Pipe);
+        var onboarding = new ConsentOnboarding(session);
+        var navigation = new AppNavigation(new MemoryOnboardingProgress(OnboardingStep.Complete));
+        var state = await StartAsync(session);
+        onboarding.Update(state);
+        navigation.Update(state);
+        Assert.Equal(AppScreen.Terms, navigation.Screen);
+        onboarding.CheckedByUser = true;
+        Assert.True(onboarding.CanAgree);
+        await onboarding.AgreeAsync();
+        Assert.True(onboarding.Accepted);
+    }
+
+    [Fact]
     public async Task QuitStopsTheService()
     {
         await using var service = new RunningService();
